@@ -15,7 +15,7 @@ namespace ElteBex
     internal static class Program
     {
         internal const string Version = "0.5.0";
-        internal const string ExpectedSha256 = "618bae55ab07791285698a1344ac0a011f8d10dd740de833687b3fbc7ce98dc1";
+        internal const string ExpectedSha256 = "a025341f11029dec532e4af55d7f1042cb2991e47f00ed9c2371256dd77533a2";
         internal const string ResourceName = "gartevia.extension.zip";
         internal const long MaximumExpandedBytes = 31457280;
 
