@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -13,6 +14,7 @@ namespace ElteBex.Tests
         private readonly string data = Path.Combine(Path.GetTempPath(), "elte-bex-data-" + Guid.NewGuid().ToString("N"));
         private readonly string stubs;
         private readonly string folder;
+        private readonly List<string> boxes = new List<string>();
 
         public SetupWindowTests()
         {
@@ -31,8 +33,8 @@ namespace ElteBex.Tests
             if (Directory.Exists(data)) Directory.Delete(data, true);
         }
 
-        // Opens the window on its own STA thread, runs the steps, then closes it.
-        private static void WithWindow(Action<SetupWindow> steps)
+        // Opens the window on its own STA thread, runs the steps, then closes it; message boxes are closed and their titles kept in boxes.
+        private void WithWindow(Action<SetupWindow> steps)
         {
             Exception failure = null;
             var thread = new Thread(() =>
@@ -41,6 +43,9 @@ namespace ElteBex.Tests
                 {
                     using (var window = new SetupWindow())
                     {
+                        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+                        timer.Tick += delegate { foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form != window).ToList()) { boxes.Add(box.Text); box.Close(); } };
+                        timer.Start();
                         window.Show();
                         Application.DoEvents();
                         steps(window);
@@ -124,23 +129,13 @@ namespace ElteBex.Tests
         [Fact]
         public void OpenChromeWithoutChromeShowsHowToOpenIt()
         {
-            string shown = null;
             WithWindow(window =>
             {
                 Click(window, "Prepare extension files");
-                var timer = new System.Windows.Forms.Timer { Interval = 300 };
-                timer.Tick += delegate
-                {
-                    Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form != window);
-                    if (box == null) return;
-                    timer.Stop();
-                    shown = box.Text;
-                    box.Close();
-                };
-                timer.Start();
+                Assert.Empty(boxes);
                 Click(window, "Open Chrome extensions");
             });
-            Assert.Equal("Gartevia", shown);
+            Assert.Equal(new[] { "Gartevia" }, boxes);
             Assert.False(File.Exists(Path.Combine(data, "chrome.log")));
         }
 
