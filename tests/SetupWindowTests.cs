@@ -43,10 +43,10 @@ namespace ElteBex.Tests
                 {
                     using (var window = new SetupWindow())
                     {
+                        window.Show();
                         var timer = new System.Windows.Forms.Timer { Interval = 200 };
                         timer.Tick += delegate { foreach (Form box in Application.OpenForms.Cast<Form>().Where(form => form != window).ToList()) { boxes.Add(box.Text); box.Close(); } };
                         timer.Start();
-                        window.Show();
                         Application.DoEvents();
                         steps(window);
                         window.Close();
