@@ -31,8 +31,8 @@ namespace ElteBex
                 }
                 if (args.Length == 1 && args[0] == "--verify-only")
                 {
-                    byte[] payload0 = ReadVerifiedPayload();
-                    using (var payloadStream = new MemoryStream(payload0))
+                    byte[] payload = ReadVerifiedPayload();
+                    using (var payloadStream = new MemoryStream(payload))
                     using (var archive = new ZipArchive(payloadStream, ZipArchiveMode.Read))
                     {
                         var entries = ValidateArchive(archive);
@@ -208,7 +208,7 @@ namespace ElteBex
                     string temp = output + ".gartevia-" + Guid.NewGuid().ToString("N") + ".tmp";
                     try
                     {
-                        using (Stream source = entry.Open()) using (var output2 = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) source.CopyTo(output2);
+                        using (Stream source = entry.Open()) using (var tempFile = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None)) source.CopyTo(tempFile);
                         if (new FileInfo(temp).Length != entry.Length) throw new InvalidDataException("A file was not written completely.");
                         if (File.Exists(output)) File.Replace(temp, output, null);
                         else File.Move(temp, output);
